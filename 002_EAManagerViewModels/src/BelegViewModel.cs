@@ -179,15 +179,15 @@ public sealed partial class BelegViewModel : ObservableObject
                 return string.Empty;
             }
 
-            // Arm order matters: the import-tax and reverse arms come before the zero-rate arm, so
+            // Arm order matters: the import-tax and intra-EU arms come before the zero-rate arm, so
             // they still show a figure at 0 %. Only ordinary income and expenses fall through to
-            // "keine Steuer". For Reverse the tax is added on top, for example 100 at 20 % gives
+            // "keine Steuer". For an intra-EU purchase the tax is added on top, for example 100 at 20 % gives
             // 20.00 for each of output and input tax.
             return Entwurf.Art switch
             {
                 Buchungsart.Einfuhrumsatzsteuer =>
                     $"Einfuhrumsatzsteuer {betrag:N2} €",
-                Buchungsart.Reverse =>
+                Buchungsart.Innergemeinschaftlich =>
                     $"USt und VSt je {Geld.AufCent(betrag * Steuersatz / 100):N2} €",
                 _ when Steuersatz == 0m => "keine Steuer",
                 Buchungsart.Einnahme =>

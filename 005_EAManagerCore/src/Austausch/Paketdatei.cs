@@ -67,12 +67,6 @@ public static class Paketdatei
     }
 }
 
-public sealed record Paketkennzeichen(
-    Guid Id,
-    string Bezeichnung,
-    long Buchungen,
-    long Jahre);
-
 public sealed record Einlesebericht(
     Guid Mandant,
     string Bezeichnung,

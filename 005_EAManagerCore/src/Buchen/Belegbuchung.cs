@@ -44,7 +44,7 @@ public sealed class Belegbuchung
 
         var buchung = new
         {
-            Mandant = beleg.Mandant,
+            mandant = beleg.Mandant,
             id,
             zeitraum = beleg.Zeitraum,
             datum = beleg.Buchungsdatum.ToString("yyyy-MM-dd"),
@@ -86,7 +86,7 @@ public sealed class Belegbuchung
             // On a change, the old account entries are removed first and then rebuilt from the
             // edited voucher, so no stale tax amounts remain.
             _db.Execute("DELETE FROM t_kontenbewegungen WHERE mandant = @mandant AND Buchungen_id = @id",
-                new { beleg.Mandant, id }, transaktion);
+                new { mandant = beleg.Mandant, id }, transaktion);
         }
 
         // Die Kontenbewegungen, die aus der Buchung entstehen (Steuerrechner).
@@ -100,7 +100,7 @@ public sealed class Belegbuchung
                 INSERT INTO t_kontenbewegungen (mandant, id, Buchungen_id, Konten_Nr, St_Betrag)
                 VALUES (@mandant, @kid, @id, @konto, @betrag)
                 """,
-                new { beleg.Mandant, kid = bewegungsId++, id, konto = kontenbewegung.Kontonummer, betrag = Geld.ZuTausendstel(kontenbewegung.Betrag) },
+                new { mandant = beleg.Mandant, kid = bewegungsId++, id, konto = kontenbewegung.Kontonummer, betrag = Geld.ZuTausendstel(kontenbewegung.Betrag) },
                 transaktion);
         }
 

@@ -11,12 +11,12 @@ public sealed record Sicherungsumschlag
     /// <summary>
     /// Format der Sicherung. Beginnt mit 1.
     /// </summary>
-    public required int Format { get; init; } = 1;
+    public int Format { get; init; } = 1;
 
     /// <summary>
     /// Schemastand der Datenbank, aus der die gesicherten Daten stammen.
     /// </summary>
-    public required int Schemastand { get; init; }
+    public int Schemastand { get; init; }
 
     /// <summary>Erzeugzeitpunkt der Sicherung.</summary>
     public required DateTime Erzeugt { get; init; }
