@@ -6,15 +6,6 @@ public sealed record Berichtsspalte(
     bool Rechtsbuendig = false,
     double Breite = 1);
 
-/// <summary>Art einer Zeile im Bericht.</summary>
-public enum Zeilenart
-{
-    Wert,
-    Gruppe,
-    Zwischensumme,
-    Ergebnis,
-}
-
 /// <summary>Eine Zeile des Berichts mit vorbereiteten Anzeigetexten.</summary>
 public sealed record Berichtszeile(Zeilenart Art, IReadOnlyList<string> Zellen)
 {
