@@ -41,14 +41,29 @@ public sealed class Testserver : IDisposable
             var leser = new StreamReader(strom, Encoding.UTF8);
             var anfrage = (leser.ReadLine() ?? "").Split(' ');
             int laenge = 0;
+            bool stueckweise = false;
             for (var zeile = leser.ReadLine(); !string.IsNullOrEmpty(zeile); zeile = leser.ReadLine())
+            {
                 if (zeile.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
                     laenge = int.Parse(zeile[15..].Trim());
-            var inhalt = new char[laenge];
-            for (int gelesen = 0; gelesen < laenge;)
-                gelesen += leser.Read(inhalt, gelesen, laenge - gelesen);
+                stueckweise |= zeile.Equals("Transfer-Encoding: chunked", StringComparison.OrdinalIgnoreCase);
+            }
+            var inhalt = new StringBuilder();
+            void Lesen(int anzahl)
+            {
+                var puffer = new char[anzahl];
+                for (int gelesen = 0; gelesen < anzahl;)
+                    gelesen += leser.Read(puffer, gelesen, anzahl - gelesen);
+                inhalt.Append(puffer);
+            }
+            // Stückweise: je Stück seine Länge (hex), das Stück und ein Zeilenende; Länge 0 beendet.
+            if (stueckweise)
+                for (int stueck; (stueck = Convert.ToInt32(leser.ReadLine(), 16)) > 0; leser.ReadLine())
+                    Lesen(stueck);
+            else
+                Lesen(laenge);
 
-            var (status, antwort) = _antworten(anfrage[0], anfrage.Length > 1 ? anfrage[1] : "/", new string(inhalt));
+            var (status, antwort) = _antworten(anfrage[0], anfrage.Length > 1 ? anfrage[1] : "/", inhalt.ToString());
             var kopf = Encoding.ASCII.GetBytes(
                 $"HTTP/1.1 {status} X\r\nContent-Length: {antwort.Length}\r\nContent-Type: application/json\r\nConnection: close\r\n\r\n");
             strom.Write(kopf);
