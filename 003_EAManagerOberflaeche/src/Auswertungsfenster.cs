@@ -224,7 +224,7 @@ public partial class Auswertungsfenster : FluentWindow
                 HorizontalAlignment = spalte.Rechtsbuendig ? HorizontalAlignment.Right : HorizontalAlignment.Left,
                 FontWeight = zeile.Art switch
                 {
-                    Zeilenart.Ueberschrift or Zeilenart.Gesamt => FontWeights.SemiBold,
+                    Zeilenart.Gruppe or Zeilenart.Ergebnis => FontWeights.SemiBold,
                     Zeilenart.Zwischensumme => FontWeights.SemiBold,
                     _ => FontWeights.Normal,
                 },
@@ -235,8 +235,8 @@ public partial class Auswertungsfenster : FluentWindow
             Tabelle.Children.Add(zelle);
         }
         // Subtotal and total rows get a line on top, thicker for the total.
-        if (zeile.Art is Zeilenart.Zwischensumme or Zeilenart.Gesamt)
-            Trennlinie(zeilennummer, bericht.Spalten.Count, zeile.Art == Zeilenart.Gesamt ? 2 : 1);
+        if (zeile.Art is Zeilenart.Zwischensumme or Zeilenart.Ergebnis)
+            Trennlinie(zeilennummer, bericht.Spalten.Count, zeile.Art == Zeilenart.Ergebnis ? 2 : 1);
     }
 
     private void Trennlinie(int zeile, int spalten, double staerke)

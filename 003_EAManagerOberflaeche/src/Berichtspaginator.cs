@@ -270,12 +270,12 @@ public sealed class Berichtspaginator : DocumentPaginator
 
     private void ZeileZeichnen(DrawingContext ctx, Berichtszeile zeile, double y)
     {
-        // The rule is drawn along the top edge of subtotal and end rows, separating them from the
+        // The rule is drawn along the top edge of subtotal and result rows, separating them from the
         // rows above.
         Pen? strich = zeile.Art switch
         {
             Zeilenart.Zwischensumme => Duenn,
-            Zeilenart.Ende => Dick,
+            Zeilenart.Ergebnis => Dick,
             _ => null,
         };
         if (strich is not null)
@@ -309,10 +309,10 @@ public sealed class Berichtspaginator : DocumentPaginator
             ? TextAlignment.Right
             : TextAlignment.Left;
 
-        // Summen und Zwischensummen sind halbfett, die Zwischensumme obendrein kursiv.
+        // Gruppen und das Ergebnis sind halbfett, die Zwischensumme halbfett und kursiv.
         Typeface schrift = zeile.Art switch
         {
-            Zeilenart.Gesamtsumme or Zeilenart.Ende => Halbfett,
+            Zeilenart.Gruppe or Zeilenart.Ergebnis => Halbfett,
             Zeilenart.Zwischensumme => HalbfettKursiv,
             _ => Normal,
         };

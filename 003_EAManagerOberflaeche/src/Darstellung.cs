@@ -2,7 +2,7 @@ using EAManager.Core.Modell;
 using EAManager.Core.Repositories;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
-using Windows = System.Windows;
+using Window = System.Windows.Window;
 
 namespace EAManager.Oberflaeche;
 
@@ -16,7 +16,7 @@ public sealed class Darstellung
     private const string Schluessel = "Darstellung";
 
     /// <summary>Das Fenster, dessen Designwechsel verfolgt wird.</summary>
-    private Windows.Window? _bewacht;
+    private Window? _bewacht;
     private bool _wacht;
 
     public Darstellung(GrundlagenRepository grundlagen)
@@ -25,19 +25,19 @@ public sealed class Darstellung
     }
 
     /// <summary>Die gerade eingestellte Farbe.</summary>
-    public Darstellungsart Gewaehlt { get; private set; } = Darstellungsart.FolgtSystem;
+    public Darstellungsart Gewaehlt { get; private set; } = Darstellungsart.System;
 
     /// <summary>
     /// Setzt den gespeicherten Wunsch des Benutzers um und merkt sich das Fenster, das
     /// dem Designwechsel des Systems folgt.
     /// </summary>
-    public void Anwenden(Windows.Window fenster)
+    public void Anwenden(Window fenster)
     {
         _bewacht = fenster;
         // A missing or unknown stored value falls back to following the system theme.
         Gewaehlt = Enum.TryParse(_grundlagen.Lies(Schluessel), out Darstellungsart gewaehlt)
             ? gewaehlt
-            : Darstellungsart.FolgtSystem;
+            : Darstellungsart.System;
         Umsetzen();
     }
 
@@ -53,7 +53,7 @@ public sealed class Darstellung
 
     private void Umsetzen()
     {
-        if (Gewaehlt == Darstellungsart.FolgtSystem)
+        if (Gewaehlt == Darstellungsart.System)
         {
             ApplicationThemeManager.ApplySystemTheme();
             // Dem Designwechsel des Betriebssystems folgen, das Fenster nur einmal anmelden.

@@ -24,7 +24,7 @@ public partial class Neuerungsblatt
     /// seine Hervorhebung. Ist <paramref name="installiert"/> <c>null</c>, hebt sich
     /// keiner ab.
     /// </summary>
-    public void Zeigen(IEnumerable<Versionsabschnitt> abschnitte, Version? installiert)
+    public void Zeigen(IEnumerable<Versionsabschnitt> abschnitte, Version? installiert = null)
     {
         // Fehlende Teile der Fassung zählen als 0, damit der Vergleich mit den
         // Abschnitten trifft.
