@@ -33,9 +33,9 @@ public sealed class DatenbankTests
         using var t = new Testdatenbank();
         foreach (var satz in Steuersatz.Angeboten(2010, true).Concat(Steuersatz.Angeboten(2020, true)).Distinct())
             foreach (var art in new[] { 3, 4 })
-                Assert.Equal(1, t.Db.ExecuteScalar<long>(
+                Assert.True(t.Db.ExecuteScalar<long>(
                     "SELECT COUNT(*) FROM T_Kontenplan WHERE Steuersatz = @s AND Kontoart = @art",
-                    new { s = Steuersatz.ZuTausendstel(satz), art }) > 0 ? 1 : 0);
+                    new { s = Steuersatz.ZuTausendstel(satz), art }) > 0, $"{satz} % Kontoart {art}");
     }
 
     [Fact]

@@ -106,6 +106,25 @@ public sealed class StammdatenTests
     }
 
     [Fact]
+    public void KuerzelZuerstGiltFuerDieGanzeDateiUndOrdnetNachKuerzel()
+    {
+        using var t = new Testdatenbank();
+        var mandant = t.Stamm.LegeMandantAn("Muster");
+        var kreise = new BuchungskreisRepository(t.Db);
+        kreise.Anlegen(mandant, "Camping", "F");
+        kreise.Anlegen(mandant, "Ackerbau", "Z");
+        kreise.Anlegen(mandant, "Büro", "");
+        var anzeige = new Kreisanzeige(new GrundlagenRepository(t.Db));
+        Assert.False(anzeige.KuerzelZuerst);
+        anzeige.KuerzelZuerst = true;
+
+        var modell = new BuchungskreiseViewModel(kreise, mandant, "Muster", new Kreisanzeige(new GrundlagenRepository(t.Db)).KuerzelZuerst);
+        modell.Laden();
+        Assert.Equal(new[] { "F – Camping", "Z – Ackerbau", "Büro" }, modell.Kreise.Select(k => k.Anzeige));
+        Assert.Equal(new[] { "Ackerbau (Z)", "Büro", "Camping (F)" }, kreise.Alle(mandant).Select(k => k.Anzeige));
+    }
+
+    [Fact]
     public void StammdatenWerdenGespeichertUndGelesen()
     {
         using var t = new Testdatenbank();
