@@ -181,8 +181,8 @@ public sealed partial class BelegViewModel : ObservableObject
 
             // Arm order matters: the import-tax and intra-EU arms come before the zero-rate arm, so
             // they still show a figure at 0 %. Only ordinary income and expenses fall through to
-            // "keine Steuer". For an intra-EU purchase the tax is added on top, for example 100 at 20 % gives
-            // 20.00 for each of output and input tax.
+            // "keine Steuer". For an intra-EU purchase the tax is added on top, for example 100 at
+            // 20 % gives 20.00 for each of output and input tax.
             return Entwurf.Art switch
             {
                 Buchungsart.Einfuhrumsatzsteuer =>
