@@ -56,7 +56,8 @@ internal sealed class Zeichner(PageDescriptor vorlage)
 
         // Ohne Tabelle steht der Inhalt auf einer Seite; eine Tabelle wird auf Seiten verteilt.
         var tabelle = vorlage.Inhalt.Inhalt as TableDescriptor;
-        var seiten = tabelle is null ? [[]] : Verteilen(tabelle, platz, stil);
+        var breiten = tabelle is null ? [] : Spaltenbreiten(tabelle, Breite);
+        var seiten = tabelle is null ? [[]] : Verteilen(tabelle, breiten, platz, stil);
 
         for (int nummer = 0; nummer < seiten.Count; nummer++)
         {
@@ -71,15 +72,14 @@ internal sealed class Zeichner(PageDescriptor vorlage)
             if (tabelle is null)
                 Platz(g, vorlage.Inhalt, x, y + kopf, Breite, platz, stil, zahlen);
             else
-                TabelleZeichnen(g, vorlage.Inhalt, tabelle, seiten[nummer], x, y + kopf, stil, zahlen);
+                TabelleZeichnen(g, tabelle, breiten, seiten[nummer], x, y + kopf, stil, zahlen);
             Platz(g, vorlage.Fuss, x, vorlage.Groesse.Height - vorlage.Rand - fuss, Breite, fuss, stil, zahlen);
         }
     }
 
     /// <summary>Die Zeilen der Tabelle, Seite für Seite; jede Seite nimmt wenigstens eine.</summary>
-    private List<List<Behaelter[]>> Verteilen(TableDescriptor tabelle, float platz, TextStyle stil)
+    private List<List<Behaelter[]>> Verteilen(TableDescriptor tabelle, float[] breiten, float platz, TextStyle stil)
     {
-        var breiten = Spaltenbreiten(tabelle, Breite);
         float frei = platz - Zeilenhoehe(tabelle.Kopf.Zellen.ToArray(), breiten, stil);
         var seiten = new List<List<Behaelter[]>> { new() };
         float belegt = 0;
@@ -97,10 +97,9 @@ internal sealed class Zeichner(PageDescriptor vorlage)
         return seiten;
     }
 
-    private void TabelleZeichnen(XGraphics g, Behaelter aussen, TableDescriptor tabelle, List<Behaelter[]> zeilen,
+    private void TabelleZeichnen(XGraphics g, TableDescriptor tabelle, float[] breiten, List<Behaelter[]> zeilen,
         float x, float y, TextStyle stil, (int, int) zahlen)
     {
-        var breiten = Spaltenbreiten(tabelle, Breite);
         foreach (var zeile in zeilen.Prepend(tabelle.Kopf.Zellen.ToArray()))
         {
             float hoehe = Zeilenhoehe(zeile, breiten, stil);
