@@ -6,6 +6,7 @@ using EAManager.Core.Austausch;
 using EAManager.Core.Netz;
 using EAManager.Core.Repositories;
 using EAManager.ViewModels;
+using Microsoft.Data.Sqlite;
 
 namespace EAManager.Tests;
 
@@ -156,6 +157,36 @@ public sealed class AustauschTests
         Assert.StartsWith("Die Access-Datei konnte nicht gelesen werden.", fehler.Message);
         Assert.Contains("Couldn't open database", fehler.Message);
         Assert.Equal(vorher, Directory.GetDirectories(Path.GetTempPath(), "ea-import-*").Length);
+    }
+
+    [Fact]
+    public void EchteAccessdateiKommtMitAllenTabellenUndDatenAn()
+    {
+        // Die Testdaten liegen in ../shared neben dem Projekt, gezählt von der Lösung aus.
+        var wurzel = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(wurzel.FullName, "EAManager.sln")))
+            wurzel = wurzel.Parent!;
+        var mdb = Path.Combine(wurzel.FullName, "..", "shared", "testdaten", "nwind.mdb");
+
+        var meldungen = new List<string>();
+        var arbeitsdatei = Accessquelle.Wandeln(mdb, meldungen.Add);
+        try
+        {
+            using var db = new SqliteConnection("Data Source=" + arbeitsdatei);
+            Assert.Equal(9, meldungen.Count);
+            Assert.Equal(9, db.ExecuteScalar<long>("SELECT COUNT(*) FROM sqlite_master WHERE type = 'table'"));
+            Assert.Equal(8, db.ExecuteScalar<long>("SELECT COUNT(*) FROM Categories WHERE length(Picture) > 0"));
+            Assert.Equal("1994-11-16", db.ExecuteScalar<string>("SELECT OrderDate FROM Orders WHERE OrderID = 10330"));
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Accessquelle.Aufraeumen(arbeitsdatei);
+        }
+
+        using var t = new Testdatenbank();
+        using var import = new MandantenimportViewModel(t.Db, t.Stamm);
+        Assert.Equal("In dieser Datenbank steht kein Mandant.", Assert.Throws<InvalidOperationException>(() => import.Oeffnen(mdb)).Message);
     }
 
     [Fact]
