@@ -319,13 +319,14 @@ public sealed partial class BelegViewModel : ObservableObject
         Buchungsdatum = beleg.Buchungsdatum;
         Belegnummer = beleg.Belegnummer;
         Text = beleg.Text;
-        Steuersatz = beleg.Steuersatz;
         Betrag = beleg.Betrag;
         IstEinnahme = beleg.IstEinnahme;
         IstEU = beleg.IstEU;
         IstDrittland = beleg.IstDrittland;
         IstKfz = beleg.IstKfz;
         IstGebaeude = beleg.IstGebaeude;
+        // The rate comes after the flags, whose handlers set 20 or 0 and would overwrite it.
+        Steuersatz = beleg.Steuersatz;
         // If the stored category is not in the list, this stays null and saving is refused until
         // one is chosen.
         Buchungskreis = Buchungskreise.FirstOrDefault(k => k.Id == beleg.Buchungskreis);
@@ -353,9 +354,8 @@ public sealed partial class BelegViewModel : ObservableObject
 
     /// <summary>
     /// EU and non-EU exclude each other, and either one clears vehicle and building. EU sets the
-    /// rate to 20, non-EU sets it to 0. A loaded entry passes through these handlers too, so its
-    /// stored rate is only kept because Uebernehmen sets the flags after the rate and the handlers
-    /// then set it again.
+    /// rate to 20, non-EU sets it to 0. A loaded entry passes through these handlers too; Uebernehmen
+    /// sets the stored rate after the flags, so it is kept.
     /// </summary>
     partial void OnIstEUChanged(bool value)
     {

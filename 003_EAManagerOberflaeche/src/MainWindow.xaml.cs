@@ -97,6 +97,13 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
             // example by moving to the next row.
             e.Handled = true;
         }
+        // Entf löscht die Zeile, die in einer der beiden Listen den Fokus hat.
+        else if (e.Key == Key.Delete && Keyboard.Modifiers == ModifierKeys.None
+            && e.OriginalSource is System.Windows.FrameworkElement { DataContext: Core.Modell.Buchungszeile zeile })
+        {
+            Loeschen(zeile);
+            e.Handled = true;
+        }
         // The base handler is always called, even when the key has already been handled here.
         base.OnPreviewKeyDown(e);
     }
@@ -120,11 +127,24 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
 
     private void ZeileDoppelklick(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
-        // This is null when no row is selected, for example after a double click on the header or
-        // on empty space.
-        Core.Modell.Buchungszeile? ausgewaehlt = _modell.Ausgewaehlt;
-        if (ausgewaehlt is not null)
+        // The row is the one under the mouse, in whichever list; a double click on the header or
+        // on empty space hits no row.
+        if (e.OriginalSource is System.Windows.FrameworkElement { DataContext: Core.Modell.Buchungszeile ausgewaehlt })
             Buchen(ausgewaehlt.Id);
+    }
+
+    /// <summary>Löscht den Beleg einer Zeile nach einer Rückfrage und lädt Listen und Summen neu.</summary>
+    private void Loeschen(Core.Modell.Buchungszeile zeile)
+    {
+        if (ImLesemodus("das Löschen einer Buchung") || _modell.Rahmen is not var (mandant, _, _))
+            return;
+        if (System.Windows.MessageBox.Show(this,
+                $"Beleg {zeile.Belegnummer} vom {zeile.Buchungsdatum:dd.MM.yyyy} \"{zeile.Text}\" über {zeile.Betrag:N2} € löschen?",
+                "EA-Manager", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question)
+            != System.Windows.MessageBoxResult.Yes)
+            return;
+        _buchung.Loeschen(mandant, zeile.Id);
+        _modell.Laden();
     }
 
     private void VerprobungGeklickt(object sender, System.Windows.RoutedEventArgs e) =>

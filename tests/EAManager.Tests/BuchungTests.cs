@@ -60,6 +60,44 @@ public sealed class BuchungTests
     }
 
     [Fact]
+    public void BearbeiteterEUErwerbBehaeltSeinenSatz()
+    {
+        using var t = new Testdatenbank();
+        var (mandant, zeitraum, handel, _) = t.Einrichten();
+        t.Buchen(mandant, zeitraum, handel, new DateOnly(2024, 3, 1), 500m, 10m, eu: true, text: "Ware EU");
+        var id = LetzteBuchung(t);
+
+        var modell = new BelegViewModel(t.Buchung, t.Vorgaben, t.Stamm, mandant, zeitraum, 2024, id);
+        Assert.True(modell.IstEU);
+        Assert.Equal(10m, modell.Steuersatz);
+        modell.Text = "Ware EU, Lieferung März";
+        Assert.True(modell.Speichern(weiterbuchen: false));
+        Assert.Equal(new[] { (1021L, 50_000L), (2021L, 50_000L) }, Bewegungen(t, mandant, id));
+    }
+
+    [Fact]
+    public void LoeschenNimmtDenBelegAusListenUndSummen()
+    {
+        using var t = new Testdatenbank();
+        var (mandant, zeitraum, handel, miete) = t.Einrichten();
+        t.Buchen(mandant, zeitraum, handel, new DateOnly(2024, 5, 2), 120m, 20m, einnahme: true, text: "Verkauf");
+        t.Buchen(mandant, zeitraum, miete, new DateOnly(2024, 5, 3), 110m, 10m, text: "Irrtum");
+        t.Buchen(mandant, zeitraum, handel, new DateOnly(2024, 5, 4), 55m, 10m, text: "Papier");
+        var modell = new HauptfensterViewModel(t.Stamm, new BuchungenRepository(t.Db));
+        modell.Laden();
+        var irrtum = modell.Ausgaben.Single(z => z.Text == "Irrtum").Id;
+
+        t.Buchung.Loeschen(mandant, irrtum);
+        modell.Laden();
+
+        Assert.Empty(Bewegungen(t, mandant, irrtum));
+        Assert.Equal(2, t.Db.ExecuteScalar<long>("SELECT COUNT(*) FROM t_kontenbewegungen"));
+        Assert.Equal(new[] { "Papier" }, modell.Ausgaben.Select(z => z.Text));
+        Assert.Equal("Verkauf", Assert.Single(modell.Einnahmen).Text);
+        Assert.Equal((55m, 5m, 120m, 20m), (modell.Summen.Ausgaben, modell.Summen.Vorsteuer, modell.Summen.Einnahmen, modell.Summen.Umsatzsteuer));
+    }
+
+    [Fact]
     public void WeiterbuchenBehaeltSatzUndTextFuerDieNaechste()
     {
         using var t = new Testdatenbank();
