@@ -1,6 +1,7 @@
-// Stellvertreter für QuestPDF: das Dokument und sein Zeichnen mit PdfSharpCore. Schlicht: eine Zeile
-// je Zelle, auf die Spaltenbreite gekürzt; eine Tabellenzeile, die nicht mehr passt, beginnt die
-// nächste Seite, und der Tabellenkopf steht auf jeder Seite.
+// Stellvertreter für QuestPDF: das Dokument und sein Zeichnen mit PdfSharpCore. Schlicht: Text bricht
+// an Wortgrenzen in Zeilen der Spaltenbreite, eine Tabellenzeile ist so hoch wie ihre höchste Zelle;
+// eine Tabellenzeile, die nicht mehr passt, beginnt die nächste Seite, und der Tabellenkopf steht auf
+// jeder Seite.
 using PdfSharpCore.Drawing;
 using PdfSharpCore.Fonts;
 using PdfSharpCore.Pdf;
@@ -45,6 +46,9 @@ public sealed class Document : IDocumentContainer
 /// <summary>Setzt eine Seitenvorlage auf so viele PDF-Seiten, wie ihre Tabelle braucht.</summary>
 internal sealed class Zeichner(PageDescriptor vorlage)
 {
+    /// <summary>Misst Text, auch bevor eine Seite da ist.</summary>
+    private readonly XGraphics _messen = XGraphics.CreateMeasureContext(new XSize(1, 1), XGraphicsUnit.Point, XPageDirection.Downwards);
+
     private float Breite => vorlage.Groesse.Width - 2 * vorlage.Rand;
 
     public void Zeichnen(PdfDocument pdf)
@@ -128,8 +132,8 @@ internal sealed class Zeichner(PageDescriptor vorlage)
         float innen = breite - platz.PolsterLinks - platz.PolsterRechts;
         float inhalt = platz.Inhalt switch
         {
-            TextBlockDescriptor block => Zeilenhoehe(block.Stil.Ueber(stil)),
-            TextDescriptor text => Zeilenhoehe(text.Stil.Ueber(stil)),
+            TextBlockDescriptor block => Texthoehe(block.Inhalt, block.Stil.Ueber(stil), innen),
+            TextDescriptor text => Texthoehe(text.Fertig(0, 0), text.Stil.Ueber(stil), innen),
             RowDescriptor reihe => reihe.Plaetze.Select(p => Hoehe(p.Platz, innen * p.Gewicht / reihe.Plaetze.Sum(q => q.Gewicht), stil)).DefaultIfEmpty(0).Max(),
             ColumnDescriptor spalte => spalte.Plaetze.Sum(p => Hoehe(p, innen, stil)),
             _ => 0,
@@ -177,16 +181,53 @@ internal sealed class Zeichner(PageDescriptor vorlage)
         }
     }
 
-    /// <summary>Eine Textzeile, auf die Breite gekürzt, links oder rechts, oben oder unten.</summary>
-    private static void Schreiben(XGraphics g, string text, TextStyle stil, Behaelter platz, float x, float y, float breite, float hoehe)
+    /// <summary>Ein Text, in Zeilen der Breite umbrochen, links oder rechts, oben oder unten.</summary>
+    private void Schreiben(XGraphics g, string text, TextStyle stil, Behaelter platz, float x, float y, float breite, float hoehe)
     {
         var schrift = Schrift(stil);
-        while (text.Length > 0 && g.MeasureString(text, schrift).Width > breite)
-            text = text[..^1];
+        var zeilen = Zeilen(text, schrift, breite);
         float zeile = Zeilenhoehe(stil);
-        float oben = platz.Untenbuendig ? y + hoehe - zeile : y;
-        g.DrawString(text, schrift, new XSolidBrush(Farbe(stil.Farbe ?? "#000000")),
-            new XRect(x, oben, breite, zeile), platz.Rechtsbuendig ? XStringFormats.TopRight : XStringFormats.TopLeft);
+        float oben = platz.Untenbuendig ? y + hoehe - zeilen.Count * zeile : y;
+        var pinsel = new XSolidBrush(Farbe(stil.Farbe ?? "#000000"));
+        foreach (var teil in zeilen)
+        {
+            g.DrawString(teil, schrift, pinsel, new XRect(x, oben, breite, zeile),
+                platz.Rechtsbuendig ? XStringFormats.TopRight : XStringFormats.TopLeft);
+            oben += zeile;
+        }
+    }
+
+    private float Texthoehe(string text, TextStyle stil, float breite) => Zeilen(text, Schrift(stil), breite).Count * Zeilenhoehe(stil);
+
+    /// <summary>Bricht einen Text an Wortgrenzen in Zeilen dieser Breite; ein Wort, das allein nicht passt, bricht, wo es muss.</summary>
+    private List<string> Zeilen(string text, XFont schrift, float breite)
+    {
+        var zeilen = new List<string>();
+        string zeile = "";
+        foreach (var wort in text.Split(' '))
+        {
+            string probe = zeile.Length == 0 ? wort : zeile + " " + wort;
+            if (Passt(probe))
+            {
+                zeile = probe;
+                continue;
+            }
+            if (zeile.Length > 0)
+                zeilen.Add(zeile);
+            zeile = wort;
+            while (zeile.Length > 1 && !Passt(zeile))
+            {
+                int n = zeile.Length - 1;
+                while (n > 1 && !Passt(zeile[..n]))
+                    n--;
+                zeilen.Add(zeile[..n]);
+                zeile = zeile[n..];
+            }
+        }
+        zeilen.Add(zeile);
+        return zeilen;
+
+        bool Passt(string teil) => _messen.MeasureString(teil, schrift).Width <= breite;
     }
 
     private static float Zeilenhoehe(TextStyle stil) => (stil.Groesse ?? 12) * 1.25f;
@@ -203,9 +244,9 @@ internal sealed class Zeichner(PageDescriptor vorlage)
         return new XFont(Familie(stil.Familie ?? Ersatzschrift, art), stil.Groesse ?? 12, art);
     }
 
-    private const string Ersatzschrift = "DejaVu Sans";
+    private const string Ersatzschrift = "Carlito";
 
-    /// <summary>Die gewünschte Schrift, wenn sie da ist; sonst (etwa Calibri außerhalb von Windows) DejaVu Sans.</summary>
+    /// <summary>Die gewünschte Schrift, wenn sie da ist; sonst (etwa Calibri außerhalb von Windows) Carlito, das Calibris Maße hat.</summary>
     private static string Familie(string gewuenscht, XFontStyle art)
     {
         if (GlobalFontSettings.FontResolver is not FontResolver sucher)

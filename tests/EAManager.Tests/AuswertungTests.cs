@@ -146,12 +146,24 @@ public sealed class AuswertungTests : IClassFixture<Auswertungsdaten>
     [Fact]
     public void PdfEinesLangenJournalsHatMehrereSeiten()
     {
+        const string langerText = "Wartung der Klimaanlage im Geschäftslokal samt Filtertausch und Anfahrt laut Rechnung";
         var zeilen = Enumerable.Range(1, 150)
-            .Select(i => new Journalzeile(new DateOnly(2024, 1, 1).AddDays(i), i, "Beleg " + i, i, 20m, null, i / 6m, "Handel"))
+            .Select(i => new Journalzeile(new DateOnly(2024, 1, 1).AddDays(i), i, i == 75 ? langerText : "Beleg " + i, i, 20m, null, i / 6m, "Handel"))
             .ToList();
         var pdf = Berichtsdrucker.AlsPdf(Berichtsbau.Journal(zeilen, "Maria Muster", "Jahr 2024"));
         using var lang = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
         Assert.True(lang.PageCount > 1);
+
+        // Jede Zelle steht ganz im PDF: kein Datum gekürzt, der lange Text umbrochen statt abgeschnitten.
+        var datei = Path.Combine(Path.GetTempPath(), $"ea-journal-{Guid.NewGuid():N}.pdf");
+        File.WriteAllBytes(datei, pdf);
+        var start = new System.Diagnostics.ProcessStartInfo("pdftotext", [datei, "-"]) { RedirectStandardOutput = true };
+        using var pdftotext = System.Diagnostics.Process.Start(start)!;
+        var text = System.Text.RegularExpressions.Regex.Replace(pdftotext.StandardOutput.ReadToEnd(), @"\s+", " ");
+        pdftotext.WaitForExit();
+        File.Delete(datei);
+        Assert.All(zeilen, z => Assert.Contains(z.Buchungsdatum.ToString("dd.MM.yyyy"), text));
+        Assert.Contains(langerText, text);
 
         var kurz = Berichtsdrucker.AlsPdf(Berichtsbau.PlusMinus(PlusMinus.Rechne(_d.T.Db, _d.Mandant, _d.Zeitraum), "M", "Jahr 2024"));
         using var eine = PdfReader.Open(new MemoryStream(kurz), PdfDocumentOpenMode.Import);
