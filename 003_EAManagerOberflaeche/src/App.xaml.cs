@@ -203,7 +203,7 @@ public partial class App : Application
             MessageBox.Show(
                 hauptfenster,
                 "Haben Sie bisher schon mit dem EA-Manager gearbeitet? Dann lässt sich "
-                + "Ihre Buchhaltung übernehmen: Verwalten – Mandant importieren, und dort "
+                + "Ihre Buchhaltung übernehmen: Datei – Mandant importieren, und dort "
                 + "die Datei EA_tab.mdb auswählen.\n\n"
                 + "Sie liegt in demselben Ordner wie das bisherige Programm, bei einer "
                 + "gewöhnlichen Installation also C:\\SelveRen\\EA_Manager. Am schnellsten "

@@ -1,6 +1,7 @@
 // Stellvertreter für WPF-UI (Wpf.Ui.Markup): ein helles und ein dunkles Farbset mit den Pinseln, die
 // die Fenster nachschlagen.
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using Wpf.Ui.Appearance;
 
@@ -43,7 +44,19 @@ public class ThemesDictionary : ResourceDictionary
     }
 }
 
-/// <summary>Die Stile der Steuerelemente; hier genügen die von WPF.</summary>
+/// <summary>
+/// Die Stile der Steuerelemente; meist genügen die von WPF. CheckBox und RadioButton setzen aber die
+/// Textfarbe des Systems und nehmen darum die des Designs.
+/// </summary>
 public class ControlsDictionary : ResourceDictionary
 {
+    public ControlsDictionary()
+    {
+        foreach (var art in new[] { typeof(CheckBox), typeof(RadioButton) })
+        {
+            var stil = new Style(art);
+            stil.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("TextFillColorPrimaryBrush")));
+            this[art] = stil;
+        }
+    }
 }

@@ -74,6 +74,8 @@ public sealed class LizenzTests
         {
             var abgelaufen = Pruefen(t, server.Adresse);
             Assert.False(abgelaufen.DarfSchreiben);
+            Assert.Equal("Abgelaufen", abgelaufen.Zustand);
+            Assert.True(abgelaufen.RegistrierungAnbieten);
             Assert.StartsWith("Die Lizenz ist abgelaufen", abgelaufen.Meldung);
         }
 
@@ -100,6 +102,25 @@ public sealed class LizenzTests
             Assert.Null(umgezogen.Umzug);
             Assert.StartsWith("POST /umzug ", anfragen.Single());
         }
+    }
+
+    [Fact]
+    public void AuskunftInCamelCaseGiltWieInPascalCase()
+    {
+        var auskunft = new Lizenzauskunft { Zustand = "Lizenziert", Lizenznummer = "EA-2002", Lizenzart = "Jahreslizenz", LizenzBis = DateTime.Today.AddMonths(6) };
+        (string, string, string, DateTime?, bool)[] Lagen(JsonSerializerOptions format)
+        {
+            using var t = new Testdatenbank();
+            Lizenzlage vomServer;
+            using (var server = new Testserver((_, _, _) => (200, JsonSerializer.SerializeToUtf8Bytes(auskunft, format))))
+                vomServer = Pruefen(t, server.Adresse);
+            var gemerkt = Pruefen(t);
+            return [.. new[] { vomServer, gemerkt }.Select(l => (l.Zustand, l.Lizenznummer, l.Lizenzart, l.GueltigBis, l.DarfSchreiben))];
+        }
+
+        var pascal = Lagen(new JsonSerializerOptions());
+        Assert.Equal(("Lizenziert", "EA-2002", true), (pascal[1].Item1, pascal[1].Item2, pascal[1].Item5));
+        Assert.Equal(pascal, Lagen(JsonSerializerOptions.Web));
     }
 
     [Fact]
