@@ -199,12 +199,13 @@ internal sealed class Zeichner(PageDescriptor vorlage)
 
     private float Texthoehe(string text, TextStyle stil, float breite) => Zeilen(text, Schrift(stil), breite).Count * Zeilenhoehe(stil);
 
-    /// <summary>Bricht einen Text an Wortgrenzen in Zeilen dieser Breite; ein Wort, das allein nicht passt, bricht, wo es muss.</summary>
+    /// <summary>Bricht einen Text an Wortgrenzen in Zeilen dieser Breite; ein Wort, das allein nicht passt, bricht, wo es muss.
+    /// Ein geschütztes Leerzeichen (Tausendertrenner) bricht nicht, steht aber als schlichtes da, weil Carlito keines hat.</summary>
     private List<string> Zeilen(string text, XFont schrift, float breite)
     {
         var zeilen = new List<string>();
         string zeile = "";
-        foreach (var wort in text.Split(' '))
+        foreach (var wort in text.Split(' ').Select(w => w.Replace('\u00A0', ' ')))
         {
             string probe = zeile.Length == 0 ? wort : zeile + " " + wort;
             if (Passt(probe))
