@@ -28,6 +28,9 @@ public sealed class SicherungTests
             Assert.Equal(new[] { "ea.db", "sicherung.json" }, zip.Entries.Select(e => e.FullName).Order());
         var umschlag = Datensicherung.Lesen(datei);
         Assert.Equal((Datensicherung.Format, Datenbank.Schemastand, "EA-Manager Test"), (umschlag.Format, umschlag.Schemastand, umschlag.Anwendung));
+        // Auf eine schon vorhandene Sicherung wird nicht geschrieben, und sie bleibt heil.
+        Assert.ThrowsAny<IOException>(() => Datensicherung.Erzeugen(t.Db, datei, "EA-Manager Test"));
+        Assert.Equal("EA-Manager Test", Datensicherung.Lesen(datei).Anwendung);
 
         new Core.Buchen.Belegbuchung(t.Db).Loeschen(mandant, t.Db.ExecuteScalar<long>("SELECT MAX(ID) FROM T_Buchungen"));
         t.Db.Dispose();

@@ -103,6 +103,11 @@ public sealed class StammdatenTests
         Assert.Null(modell.LoeschenNichtMoeglich(leer));
         modell.Loeschen(leer);
         Assert.Single(modell.Kreise);
+
+        // Ein gelöschter Kreis, dessen Buchungen blieben, gibt seine Nummer an keinen neuen weiter.
+        var kreise = new BuchungskreisRepository(t.Db);
+        kreise.Loeschen(mandant, kreis.Id);
+        Assert.Equal(0, kreise.AnzahlBuchungen(mandant, kreise.Anlegen(mandant, "Neu", "N")));
     }
 
     [Fact]

@@ -122,14 +122,18 @@ public static partial class Werkzeugbezug
             Paketlader.Loeschen(paket);
         }
 
-        // Only after a successful unpack, so the old version stays if this one fails.
-        AndereVersionenWegraeumen(ablage, angabe.Version);
-        // Checks the unpacked content, not just that unpacking ran.
-        return Geholt(angabe, ablage) is { } ausgepackt
-            ? ausgepackt
-            : throw new Paketfehler(
+        // Checks the unpacked content, not just that unpacking ran; a package without the program
+        // is removed again.
+        if (Geholt(angabe, ablage) is not { } ausgepackt)
+        {
+            Wegraeumen(ziel);
+            throw new Paketfehler(
                 "Im geladenen Paket steckt kein EAManager.Migration.exe. "
                 + "Es wurde verworfen und nicht verwendet.");
+        }
+        // Only after a successful unpack and check, so the old version stays if this one fails.
+        AndereVersionenWegraeumen(ablage, angabe.Version);
+        return ausgepackt;
     }
 
     private static string Text(JsonElement wurzel, string name) =>

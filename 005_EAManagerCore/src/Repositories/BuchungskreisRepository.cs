@@ -45,10 +45,12 @@ public sealed class BuchungskreisRepository
     Schreibrecht.Pruefen(this.fSchreibrecht, "das Anlegen eines Buchungskreises");
 
     using SqliteTransaction tx = this.fDB.BeginTransaction();
-    // The new id is one above the highest id in the whole table, across all clients. So the ids of
-    // deleted groups at the top are reused: with ids 1..5, deleting 5 and then creating gives 5
-    // again. On an empty table the first id is 1.
-    long id = this.fDB.ExecuteScalar<long>("SELECT COALESCE(MAX(id), 0) + 1 FROM T_BKreis", transaction: tx);
+    // The new id is one above the highest id in the whole table, across all clients, and above
+    // every BK still named by a booking. So a deleted group whose bookings stayed never hands them
+    // to a new one. On an empty database the first id is 1.
+    long id = this.fDB.ExecuteScalar<long>(
+      "SELECT MAX(COALESCE((SELECT MAX(id) FROM T_BKreis), 0), COALESCE((SELECT MAX(BK) FROM T_Buchungen), 0)) + 1",
+      transaction: tx);
 
     this.fDB.Execute(
       "INSERT INTO T_BKreis (mandant, id, BKName, BKKurz) VALUES (@mandant, @id, @name, @kurz)",

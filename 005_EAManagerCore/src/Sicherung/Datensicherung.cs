@@ -59,6 +59,7 @@ public static class Datensicherung
         string ordner = Path.GetDirectoryName(Path.GetFullPath(zieldatei));
         if (!string.IsNullOrEmpty(ordner)) Directory.CreateDirectory(ordner);
         string kopie = Path.Combine(Path.GetTempPath(), $"eamanager-sicherung-{Guid.NewGuid():N}.db");
+        bool angelegt = false;
         try
         {
             // VACUUM INTO writes a consistent copy while the connection stays open, so the live
@@ -67,6 +68,7 @@ public static class Datensicherung
             db.Execute("VACUUM INTO @ziel", new { ziel = kopie });
 
             using ZipArchive archiv = ZipFile.Open(zieldatei, ZipArchiveMode.Create);
+            angelegt = true;
             // Format is not set here, so it keeps whatever default Sicherungsumschlag gives it;
             // Lesen rejects only values above the constant Format.
             Sicherungsumschlag umschlag = new()
@@ -86,7 +88,8 @@ public static class Datensicherung
         catch
         {
             // Halb geschrieben wäre schlimmer als gar nicht: es sähe in der Liste aus wie eine brauchbare Sicherung.
-            Wegraeumen(zieldatei);
+            // Nur die eigene, halbe Datei geht weg; eine schon vorhandene Sicherung bleibt.
+            if (angelegt) Wegraeumen(zieldatei);
             throw;
         }
         finally
@@ -121,10 +124,13 @@ public static class Datensicherung
     {
         if (!dateiname.StartsWith(Namensanfang, StringComparison.OrdinalIgnoreCase)
             || !dateiname.EndsWith(Dateiendung, StringComparison.OrdinalIgnoreCase)) return null;
-        // For "EA-Manager-2026-03-05-1412-2.zip" the middle part carries the "-2" suffix and fails
-        // the exact parse, so suffixed duplicates return null and are never cleaned up.
+        // For "EA-Manager-2026-03-05-1412-2.zip" the "-2" suffix from Freierpfad is cut off before
+        // the exact parse, so suffixed duplicates are dated and cleaned up like the others.
+        string mitte = dateiname[Namensanfang.Length..^Dateiendung.Length];
+        if (mitte.Length > Zeitform.Length + 1 && mitte[Zeitform.Length] == '-' && mitte[(Zeitform.Length + 1)..].All(char.IsAsciiDigit))
+            mitte = mitte[..Zeitform.Length];
         return DateTime.TryParseExact(
-            dateiname[Namensanfang.Length..^Dateiendung.Length],
+            mitte,
             Zeitform, System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.None, out DateTime wann)
             ? wann
