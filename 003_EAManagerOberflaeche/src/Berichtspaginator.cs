@@ -189,8 +189,9 @@ public sealed class Berichtspaginator : DocumentPaginator
     private double SpaltenkopfHoehe()
     {
         double hoehe = 0;
-        foreach (Berichtsspalte spalte in _bericht.Spalten)
-            hoehe = Math.Max(hoehe, Text(spalte.Kopf, Normal, Schrift, Inhaltsbreite).Height);
+        // Measured at the width each header is drawn with, so a wrapping header gets its full height.
+        for (int i = 0; i < _bericht.Spalten.Count; i++)
+            hoehe = Math.Max(hoehe, Text(_bericht.Spalten[i].Kopf, Normal, Schrift, _spalteBreite[i] - 2 * PolsterX).Height);
         // The extra 1 leaves room for the 1-unit thick rule under the column headers.
         return hoehe + 2 * PolsterY + 1;
     }

@@ -107,7 +107,9 @@ public partial class Druckvorschaufenster : FluentWindow
             foreach (var drucker in _drucker)
                 Drucker.Items.Add(drucker.FullName);
 
-            var standard = LocalPrintServer.GetDefaultPrintQueue()?.FullName;
+            // Asked of the window's own print server; the queue is released right after.
+            using var vorgabe = _druckserver.DefaultPrintQueue;
+            var standard = vorgabe?.FullName;
             // FindIndex yields -1 when there is no default printer or it is not among the listed
             // ones; the first printer is then preselected.
             var voreinstellung = _drucker.FindIndex(d => d.FullName == standard);
