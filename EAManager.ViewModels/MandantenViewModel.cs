@@ -10,7 +10,7 @@ using Microsoft.Data.Sqlite;
 namespace EAManager.ViewModels;
 
 /// <summary>
-/// Die Mandanten (Anhang A).
+/// Die Mandanten.
 /// </summary>
 public sealed partial class MandantenViewModel : ObservableObject
 {

@@ -5,7 +5,7 @@ using EAManager.Core.Repositories;
 namespace EAManager.ViewModels;
 
 /// <summary>
-/// Die Stammdaten des Mandanten - sie stehen im Kopf jeder Auswertung (Anhang A).
+/// Die Stammdaten des Mandanten - sie stehen im Kopf jeder Auswertung.
 /// </summary>
 public sealed partial class StammdatenViewModel : ObservableObject
 {

@@ -10,7 +10,7 @@ namespace EAManager.ViewModels;
 public sealed record Jahreszeile(long Id, int Jahr, bool Eingestellt);
 
 /// <summary>
-/// Das Wirtschaftsjahr - jede Auswertung steht unter dem eingestellten (Anhang A).
+/// Das Wirtschaftsjahr - jede Auswertung steht unter dem eingestellten.
 /// </summary>
 public sealed partial class WirtschaftsjahreViewModel : ObservableObject
 {

@@ -6,7 +6,7 @@ using Microsoft.Data.Sqlite;
 /// <summary>
 /// Eine Zeile des Finanzamt-Exports - das 1:1-Nachbild
 /// der Spalten Datum, Belegnummer, Text, Steuersatz und
-/// Betrag samt Vorsteuer (Issue #253).
+/// Betrag samt Vorsteuer.
 /// </summary>
 /// <param name="Buchungsdatum">
 /// Buchungsdatum der Kassenbuchung.
@@ -41,7 +41,7 @@ public sealed record Finanzamtzeile(
   decimal Umsatzsteuer);
 
 /// <summary>
-/// Rechnung des Finanzamt-Exports (Issue #253). Eine Zeile je
+/// Rechnung des Finanzamt-Exports. Eine Zeile je
 /// Kontenbewegung fuer den gewaehlten Zeitraum.
 /// </summary>
 /// <remarks>

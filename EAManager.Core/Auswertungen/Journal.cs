@@ -4,7 +4,7 @@ using Dapper;
 using Microsoft.Data.Sqlite;
 
 /// <summary>
-/// Eine Zeile des Export Buchungsjournal (Issue #251) -
+/// Eine Zeile des Export Buchungsjournal -
 /// das 1:1-Nachbild der Spalten in exp.00 bzw. der Excel-Vorlage
 /// v3.x_Journal.xls.
 /// </summary>
@@ -44,7 +44,7 @@ public sealed record Journalzeile(
   string Buchungskreis = "");
 
 /// <summary>
-/// Rechnung des Buchungsjournals (Issue #251).
+/// Rechnung des Buchungsjournals.
 /// Eine Zeile je Kontensatz fuer den gewaehlten Zeitraum.
 /// </summary>
 /// <remarks>

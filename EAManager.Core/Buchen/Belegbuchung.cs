@@ -5,7 +5,7 @@ using Microsoft.Data.Sqlite;
 namespace EAManager.Core.Buchen;
 
 /// <summary>
-/// Legt einen Beleg an oder aendert ihn (Programmvorgabe 8).
+/// Legt einen Beleg an oder aendert ihn.
 ///
 /// Somit landen die Buchungen dort, wo ea-Manager sie spaeter sucht: in
 /// <c>T_Buchungen</c>, die Kontenbewegungen in
@@ -157,7 +157,7 @@ public sealed class Belegbuchung
         };
     }
 
-    // Die Rohzeile, wie die Datenbank sie liefert (Programmvorgabe 1).
+    // Die Rohzeile, wie die Datenbank sie liefert.
     private sealed class Rohbeleg
     {
         public Guid Mandant { get; init; }
@@ -193,7 +193,7 @@ public sealed class Belegbuchung
             "SELECT id AS Id, BKName, BKKurz FROM T_BKreis WHERE mandant = @mandant",
             new { mandant }), kuerzelZuerst);
 
-    /// <summary>Bisher erfasste Buchungstexte, alphabetisch sortiert (Programmvorgabe 9).</summary>
+    /// <summary>Bisher erfasste Buchungstexte, alphabetisch sortiert.</summary>
     public IReadOnlyList<string> Buchungstexte(Guid mandant, long zeitraum) =>
         _db.Query<string>(
             """

@@ -4,8 +4,7 @@ namespace EAManager.Core.Buchen;
 
 /// <summary>
 /// Notiert, womit der Mandant das letzte Mal bucht — Buchungskreis,
-/// Belegdatum, Art, Steuersatz und den zuletzt verwendeten Text
-/// (Programmvorgabe 21).
+/// Belegdatum, Art, Steuersatz und den zuletzt verwendeten Text.
 ///
 /// Der Merkzettel liegt als JSON neben der Datenbank; geht er verloren,
 /// fehlen nur die Vorgaben, nicht eine Buchung.

@@ -5,7 +5,7 @@ namespace EAManager.Core.Buchen;
 /// <summary>
 /// Leitet aus erfasster Brutto-Netto-Steuer und Steuersatz die Seiten
 /// ab, die zu buchen sind. ea-Manager rechnet immer von der erfassten
-/// Seite des Satzes (Programmvorgaben 24 und 25): der Steuersatz einer
+/// Seite des Satzes: der Steuersatz einer
 /// Ausgabe mit 19% legt die Vorsteuer auf das 19%-Konto fest.
 /// </summary>
 public static class Steuerrechner
