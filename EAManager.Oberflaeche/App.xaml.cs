@@ -292,10 +292,10 @@ public partial class App : Application
         // version string parses; otherwise the notes are shown normally after the update.
         if (neuerungen?.Abschnitte is { Count: > 0 })
         {
-            var bisher = Versionsnummer.Lesen(angebot.Version);
-            if (bisher is not null)
+            var angeboten = Versionsnummer.Lesen(angebot.Version);
+            if (angeboten is not null)
             {
-                hinweis.Abhaken(bisher);
+                hinweis.Abhaken(angeboten);
             }
         }
 

@@ -74,14 +74,14 @@ public static class Berichtsdrucker
             {
                 foreach (var spalte in bericht.Spalten)
                 {
-                    IContainer x = kopf.Cell().BorderBottom(1).BorderColor(Colors.Black)
+                    IContainer zelle = kopf.Cell().BorderBottom(1).BorderColor(Colors.Black)
                         .PaddingBottom(3).PaddingHorizontal(3).AlignBottom();
                     if (spalte.Rechtsbuendig)
                     {
-                        x = x.AlignRight();
+                        zelle = zelle.AlignRight();
                     }
 
-                    x.Text(spalte.Kopf).FontColor(Colors.Grey.Darken2);
+                    zelle.Text(spalte.Kopf).FontColor(Colors.Grey.Darken2);
                 }
             });
 

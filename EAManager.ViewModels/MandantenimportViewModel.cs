@@ -225,11 +225,11 @@ public sealed class MandantenimportViewModel : ObservableObject, IDisposable
             // A known row that replaces its client frees that client's own name. Replacing "Meier"
             // under "Meier" is no conflict, but keeping both requires a different name.
             var ersetzt = zeile.IstBekannt && zeile.Ersetzen ? zeile.Kennung : (Guid?)null;
-            var frei = vorhandene.Any(m => m.Id != ersetzt && m.Bezeichnung.Equals(name, StringComparison.OrdinalIgnoreCase));
+            var vergeben = vorhandene.Any(m => m.Id != ersetzt && m.Bezeichnung.Equals(name, StringComparison.OrdinalIgnoreCase));
 
             // Names of clients already in the database are checked first. Only then are other
             // selected rows checked for duplicates, trimmed and ignoring case.
-            zeile.Konflikt = frei
+            zeile.Konflikt = vergeben
                 ? "Diese Bezeichnung ist bereits vergeben."
                 : Zeilen.Any(a => !ReferenceEquals(a, zeile) && a.Gewaehlt &&
                                   a.Bezeichnung.Trim().Equals(name, StringComparison.OrdinalIgnoreCase))

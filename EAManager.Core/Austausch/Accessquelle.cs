@@ -38,8 +38,8 @@ public static class Accessquelle
     {
         // A copy shipped beside the application takes precedence, so Werkzeugbezug is only asked
         // when none is there.
-        string birgt = Path.Combine(AppContext.BaseDirectory, Werkzeugordner, Werkzeugname);
-        if (File.Exists(birgt)) return birgt;
+        string beigegeben = Path.Combine(AppContext.BaseDirectory, Werkzeugordner, Werkzeugname);
+        if (File.Exists(beigegeben)) return beigegeben;
 
         var angabe = Werkzeugbezug.Angabe();
         return angabe is null ? null : Werkzeugbezug.Geholt(angabe);

@@ -84,16 +84,16 @@ public static class Paketeinleser
         else
         {
             // Der erste Mandant an einer Datenbank wird der aktuelle.
-            var noch = ziel.ExecuteScalar<long>(
+            var erster = ziel.ExecuteScalar<long>(
                 "SELECT COUNT(*) FROM T_Mandant", transaction: transaktion) == 0;
             // aktiv is 1 only when the table was empty before this insert; later tenants come in
             // inactive.
             ziel.Execute(
                 "INSERT INTO T_Mandant (id, aktiv, Bezeichnung) VALUES (@wer, @aktiv, @name)",
-                new { wer, aktiv = noch ? 1 : 0, name }, transaktion);
+                new { wer, aktiv = erster ? 1 : 0, name }, transaktion);
         }
 
-        var zSt = paket.Stammdaten;
+        var stamm = paket.Stammdaten;
         ziel.Execute(
             "INSERT INTO T_Stammdaten\r\n    (mandant, GanzerName, Adresse, PlzOrt, Telefon, "
             + "Steuernummer, Referat,\r\n     AktuellerZeitraum, Bemerkung, SteuerDE)\r\nVALUES\r\n    "
@@ -102,15 +102,15 @@ public static class Paketeinleser
             new
             {
                 wer,
-                zSt.GanzerName,
-                zSt.Adresse,
-                zSt.PlzOrt,
-                zSt.Telefon,
-                zSt.Steuernummer,
-                zSt.Referat,
-                zSt.AktuellerZeitraum,
-                zSt.Bemerkung,
-                SteuerDE = zSt.SteuerDE ? 1 : 0,
+                stamm.GanzerName,
+                stamm.Adresse,
+                stamm.PlzOrt,
+                stamm.Telefon,
+                stamm.Steuernummer,
+                stamm.Referat,
+                stamm.AktuellerZeitraum,
+                stamm.Bemerkung,
+                SteuerDE = stamm.SteuerDE ? 1 : 0,
             },
             transaktion);
 

@@ -47,12 +47,12 @@ public sealed class BuchungenRepository(SqliteConnection db)
             decimal brutto = Geld.ZuEuro(z.Betrag);
             decimal satz   = Steuersatz.ZuProzent((int)z.Steuersatz);
             // Tax is pulled out of the gross amount: 119.00 € at 19 % gives 119 × 19 / 119 = 19.00
-            // €. Despite its name, netto holds this tax share.
-            decimal netto  = satz == 0 ? 0 : Geld.AufCent(Geld.ZuEuro(z.Betrag) * satz / (100 + satz));
+            // €.
+            decimal steuer = satz == 0 ? 0 : Geld.AufCent(brutto * satz / (100 + satz));
             // DateOnly.Parse follows the current culture and throws on a value it cannot read,
             // stopping the whole list.
             return new Buchungszeile(z.Id, DateOnly.Parse(z.Datum), (int)z.Belegnummer, z.Text ?? "",
-                satz, brutto, netto, z.Buchungskreis ?? "");
+                satz, brutto, steuer, z.Buchungskreis ?? "");
         })];
     }
 

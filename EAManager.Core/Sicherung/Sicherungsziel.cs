@@ -43,8 +43,8 @@ public static class Sicherungsziel
         string ziel    = Path.GetFullPath(ordner);
         // Trimming the separator and adding it back below stops "C:\OneDrive2" from counting as
         // inside "C:\OneDrive".
-        string wolkord = Path.GetFullPath(wolke).TrimEnd(Path.DirectorySeparatorChar);
-        return ziel.Equals(wolkord, StringComparison.OrdinalIgnoreCase)
-               || ziel.StartsWith(wolkord + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        string wolkenpfad = Path.GetFullPath(wolke).TrimEnd(Path.DirectorySeparatorChar);
+        return ziel.Equals(wolkenpfad, StringComparison.OrdinalIgnoreCase)
+               || ziel.StartsWith(wolkenpfad + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 }
