@@ -159,8 +159,8 @@ public partial class Sicherungsfenster : FluentWindow {
 
     /// <summary>Sagt, wie viel der Ordner behält.</summary>
     private static string Aufbewahrungstext() =>
-        "Es bleiben die " + 10 + " jüngsten Sicherungen erhalten, dazu " +
-        "je Kalendermonat die jüngste der letzten " + 12 + " Monate. Ältere " +
+        "Es bleiben die " + Datensicherung.Behalten + " jüngsten Sicherungen erhalten, dazu " +
+        "je Kalendermonat die jüngste der letzten " + Datensicherung.Monate + " Monate. Ältere " +
         "werden beim Sichern automatisch entfernt; andere Dateien im Ordner bleiben unberührt.";
 
     internal static string Anwendungsname() => "EA-Manager " + Programminfo.FassungVon(typeof(App).Assembly);

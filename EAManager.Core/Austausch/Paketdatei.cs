@@ -25,7 +25,7 @@ public static class Paketdatei
         // Format value.
         var umschlag = new Paketumschlag
         {
-            Schemastand = 202610,
+            Schemastand = Datenbank.Datenbank.Schemastand,
             Erzeugt = DateTime.Now,
             Anwendung = anwendung,
             Mandant = paket

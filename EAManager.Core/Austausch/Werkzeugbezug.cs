@@ -80,7 +80,7 @@ public static partial class Werkzeugbezug
     /// </summary>
     public static string? Geholt(Werkzeugangabe angabe, string? ablage = null)
     {
-        var programm = Path.Combine(ablage ?? Standardablage, angabe.Version, "EAManager.Migration.exe");
+        var programm = Path.Combine(ablage ?? Standardablage, angabe.Version, Accessquelle.Werkzeugname);
         return File.Exists(programm) ? programm : null;
     }
 

@@ -101,7 +101,7 @@ public static class Datenbank
         // The directory table must exist before BereitsGelaufen reads it. IF NOT EXISTS makes this
         // step repeatable.
         Ausfuehren(verbindung, transaktion,
-            "CREATE TABLE IF NOT EXISTS T_Schemaskripte (\r\n    Name       TEXT NOT NULL PRIMARY KEY,\r\n    Angewendet TEXT NOT NULL\r\n)");
+            $"CREATE TABLE IF NOT EXISTS {Verzeichnistabelle} (\r\n    Name       TEXT NOT NULL PRIMARY KEY,\r\n    Angewendet TEXT NOT NULL\r\n)");
 
         // Schemaskripte throws when nothing is embedded, so skripte[0] below always exists.
         var skripte = Schemaskripte().ToList();
@@ -132,7 +132,7 @@ public static class Datenbank
     {
         using var befehl = verbindung.CreateCommand();
         befehl.Transaction = transaktion;
-        befehl.CommandText = "SELECT Name FROM T_Schemaskripte";
+        befehl.CommandText = $"SELECT Name FROM {Verzeichnistabelle}";
         // Names are compared exactly, so a script renamed only in case counts as new and runs
         // again.
         var gelaufen = new HashSet<string>(StringComparer.Ordinal);
@@ -159,7 +159,7 @@ public static class Datenbank
     {
         using var befehl = verbindung.CreateCommand();
         befehl.Transaction = transaktion;
-        befehl.CommandText = "INSERT INTO T_Schemaskripte (Name, Angewendet) VALUES ($name, $wann)";
+        befehl.CommandText = $"INSERT INTO {Verzeichnistabelle} (Name, Angewendet) VALUES ($name, $wann)";
         befehl.Parameters.AddWithValue("$name", name);
         befehl.Parameters.AddWithValue("$wann",
             DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));

@@ -73,7 +73,7 @@ public static class Datensicherung
             // Lesen rejects only values above the constant Format.
             Sicherungsumschlag umschlag = new()
             {
-                Schemastand = 202610,
+                Schemastand = Datenbank.Datenbank.Schemastand,
                 Erzeugt = DateTime.Now,
                 Anwendung = anwendung,
             };

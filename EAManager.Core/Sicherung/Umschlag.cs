@@ -11,7 +11,7 @@ public sealed record Sicherungsumschlag
     /// <summary>
     /// Format der Sicherung. Beginnt mit 1.
     /// </summary>
-    public int Format { get; init; } = 1;
+    public int Format { get; init; } = Datensicherung.Format;
 
     /// <summary>
     /// Schemastand der Datenbank, aus der die gesicherten Daten stammen.
