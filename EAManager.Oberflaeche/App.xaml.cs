@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.Windows;
 using System.Windows.Threading;
-using SelveRen.Lizenz.Contract;
 using SelveRen.Oberflaeche;
 using EAManager.Core;
 using EAManager.Core.Austausch;
@@ -12,7 +11,6 @@ using EAManager.Core.Datenbank;
 using EAManager.Core.Repositories;
 using EAManager.Core.Sicherung;
 using EAManager.Lizenz;
-using EAManager.Reporting;
 using EAManager.ViewModels;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
@@ -287,10 +285,9 @@ public partial class App : Application
         }
 
         // Die Neuerungen der angebotenen Version gelten damit als gesehen.
-        var neuerungen = angebot.Neuerungen;
         // Only marks the offered version as seen when it actually carried notes, and only if its
         // version string parses; otherwise the notes are shown normally after the update.
-        if (neuerungen?.Abschnitte is { Count: > 0 })
+        if (angebot.Neuerungen?.Abschnitte is { Count: > 0 })
         {
             var angeboten = Versionsnummer.Lesen(angebot.Version);
             if (angeboten is not null)

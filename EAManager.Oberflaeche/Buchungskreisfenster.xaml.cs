@@ -91,7 +91,7 @@ public partial class Buchungskreisfenster : FluentWindow
 
         // A non-null text means the circle can't be deleted; it is shown as a notice, and no
         // confirmation is asked.
-        string weil = _modell.LoeschenNichtMoeglich(kreis);
+        string? weil = _modell.LoeschenNichtMoeglich(kreis);
         if (weil != null)
         {
             MessageBox.Show(

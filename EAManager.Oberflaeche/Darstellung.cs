@@ -1,4 +1,3 @@
-using EAManager.Core.Modell;
 using EAManager.Core.Repositories;
 using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;

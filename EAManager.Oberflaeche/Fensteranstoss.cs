@@ -45,7 +45,7 @@ internal static class Fensteranstoss
             // Queued again at ContextIdle so the original transform returns only after the shifted
             // frame has been processed.
             fenster.Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle,
-                (Action)(() => inhalt.RenderTransform = vorher));
+                () => inhalt.RenderTransform = vorher);
         }));
     }
 }

@@ -10,7 +10,7 @@ public partial class Updatefenster : Wpf.Ui.Controls.FluentWindow
 {
     private bool _installieren;
 
-    private Updatefenster(string programmname, Updateangebot angebot, string hinweis)
+    private Updatefenster(string programmname, Updateangebot angebot, string? hinweis)
     {
         InitializeComponent();
 

@@ -44,7 +44,7 @@ public sealed class Uebernahmeangebot
     /// <summary>
     /// Hält nach einem übernehmbaren Altbestand Ausschau.
     /// </summary>
-    public Altfund Suchen() => Altbestand.Suchen();
+    public Altfund? Suchen() => Altbestand.Suchen();
 
     /// <summary>
     /// Hält fest, dass der Vorschlag angetragen wurde.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 using Dapper;
 using Microsoft.Data.Sqlite;
@@ -40,11 +39,11 @@ public static class Buchungskreisdetails
 {
     sealed class Rohzeile
     {
-        public string Buchungskreis { get; init; }
+        public string? Buchungskreis { get; init; }
         public long IstEinnahme { get; init; }
         public long Belegnummer { get; init; }
         public string Datum { get; init; } = "";
-        public string Text { get; init; }
+        public string? Text { get; init; }
         public long Netto { get; init; }
         public long Brutto { get; init; }
     }

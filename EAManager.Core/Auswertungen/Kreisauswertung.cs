@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Linq;
 using Dapper;
 using Microsoft.Data.Sqlite;
@@ -27,7 +26,7 @@ public static class Buchungskreisauswertung
 {
     sealed class Rohzeile
     {
-        public string Buchungskreis { get; init; }
+        public string? Buchungskreis { get; init; }
         public long IstEinnahme { get; init; }
         public long Netto { get; init; }
         public long Brutto { get; init; }

@@ -60,8 +60,7 @@ public sealed class Belegbuchung
             geb = Kennzeichen(beleg.IstGebaeude)
         };
 
-        bool neu = beleg.Id == 0;
-        if (neu)
+        if (beleg.Id == 0)
         {
             _db.Execute(
                 """

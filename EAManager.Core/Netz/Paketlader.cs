@@ -1,6 +1,5 @@
 namespace EAManager.Core.Netz;
 
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 
 /// <summary>

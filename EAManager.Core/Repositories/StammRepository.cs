@@ -1,6 +1,4 @@
-using System.Text.Json;
 using Dapper;
-using EAManager.Core;
 using Microsoft.Data.Sqlite;
 
 namespace EAManager.Core.Repositories;

@@ -56,7 +56,7 @@ public static class Datensicherung
     /// <param name="anwendung">Wird im Umschlag der Sicherung vermerkt.</param>
     public static void Erzeugen(SqliteConnection db, string zieldatei, string anwendung)
     {
-        string ordner = Path.GetDirectoryName(Path.GetFullPath(zieldatei));
+        string? ordner = Path.GetDirectoryName(Path.GetFullPath(zieldatei));
         if (!string.IsNullOrEmpty(ordner)) Directory.CreateDirectory(ordner);
         string kopie = Path.Combine(Path.GetTempPath(), $"eamanager-sicherung-{Guid.NewGuid():N}.db");
         bool angelegt = false;

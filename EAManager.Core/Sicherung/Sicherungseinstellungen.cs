@@ -1,4 +1,3 @@
-using EAManager.Core.Modell;
 using EAManager.Core.Repositories;
 
 namespace EAManager.Core.Sicherung;
@@ -47,7 +46,7 @@ public sealed class Sicherungseinstellungen(GrundlagenRepository grundlagen)
     public DateOnly? ZuletztGefragt
     {
         // Routed through the DateTime parser with the day-only form, then reduced to a date.
-        get => Zeit(grundlagen.Lies(GefragtSchluessel), Tagform) is DateTime wert ? DateOnly.FromDateTime(wert) : (DateOnly?)null;
+        get => Zeit(grundlagen.Lies(GefragtSchluessel), Tagform) is DateTime wert ? DateOnly.FromDateTime(wert) : null;
         set => grundlagen.Schreibe(GefragtSchluessel, value?.ToString(Tagform, System.Globalization.CultureInfo.InvariantCulture));
     }
 

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Nodes;
-
 namespace EAManager.Core.Sicherung;
 
 /// <summary>
