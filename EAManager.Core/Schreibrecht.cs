@@ -12,8 +12,15 @@ public interface ISchreibrecht
 /// <summary>
 /// Wird geworfen, wenn im Lesemodus eine Änderung versucht wird.
 /// </summary>
-public sealed partial class Lesemodusfehler : InvalidOperationException
+public sealed class Lesemodusfehler : InvalidOperationException
 {
+    /// <summary>Hält die abgewiesene Änderung fest, etwa „das Buchen“.</summary>
+    public Lesemodusfehler(string vorgang)
+        : base($"Im Lesemodus ist {vorgang} nicht möglich.")
+    {
+        Vorgang = vorgang;
+    }
+
     /// <summary>Die Änderung, die abgewiesen worden ist.</summary>
     public string Vorgang { get; }
 }
