@@ -46,8 +46,8 @@ public sealed class BuchungenRepository(SqliteConnection db)
         {
             decimal brutto = Geld.ZuEuro(z.Betrag);
             decimal satz   = Steuersatz.ZuProzent((int)z.Steuersatz);
-            // Tax is pulled out of the gross amount: 119.00 € at 19 % gives 119 × 19 / 119 = 19.00
-            // €.
+            // Tax is pulled out of the gross amount: 119.00 € at 19 % gives 119 × 19 / 119 =
+            // 19.00 €.
             decimal steuer = satz == 0 ? 0 : Geld.AufCent(brutto * satz / (100 + satz));
             // DateOnly.Parse follows the current culture and throws on a value it cannot read,
             // stopping the whole list.
